@@ -1,0 +1,79 @@
+namespace JetBrains.TeamCity.Tfs.Tests
+{
+  using System;
+  using System.Diagnostics;
+  using System.Threading;
+
+  using Xunit;
+
+  /// <summary>
+  /// The shutdown watcher is a foreground thread: this sets ExitEvent once the class is done, so the
+  /// test process can end even when the watcher test did not run.
+  /// </summary>
+  public class ExitEventFixture : IDisposable
+  {
+    public void Dispose()
+    {
+      ExitEvent.OnExitCommand();
+    }
+  }
+
+  public class ServerTests : IClassFixture<ExitEventFixture>
+  {
+    [Fact]
+    public void ClientWithoutServerRunsTheCommandLocally()
+    {
+      var launcher = new Launcher();
+
+      Assert.Equal(0, launcher.Run("client", "/CheckPing"));
+
+      Assert.Contains("Start server: " + launcher.Exe, launcher.Log);
+      Assert.Contains("Ping complete", launcher.Log);
+    }
+
+    [Fact]
+    public void ExitWithoutServerSucceeds()
+    {
+      var launcher = new Launcher();
+
+      Assert.Equal(0, launcher.Run("exit"));
+      Assert.Equal(0, launcher.Run("client", "exit"));
+
+      Assert.Contains("Failed to connect to remote service.", launcher.Log);
+    }
+
+    [Fact]
+    public void ServerMainCapturesTheOutputAndRestoresTheConsole()
+    {
+      var console = Console.Out;
+
+      var result = new TfsNativeServer().Main(new[] { "/CheckApi" });
+
+      Assert.Equal(-1, result.ExitCode);
+      Assert.Contains("TFS Native Verifier v", result.StdOut);
+      Assert.Same(console, Console.Out);
+    }
+
+    [Fact]
+    public void ShutdownAfterMoreThanFiftyCallsOnceNoneIsPending()
+    {
+      Assert.False(ExitEvent.IsExited());
+      var pending = TfsServerShutdown.Operation();
+      for (var i = 0; i < 51; i++)
+      {
+        TfsServerShutdown.Operation().Dispose();
+      }
+
+      Thread.Sleep(1500);
+      Assert.False(ExitEvent.IsExited());
+
+      pending.Dispose();
+      var watch = Stopwatch.StartNew();
+      while (!ExitEvent.IsExited() && watch.Elapsed < TimeSpan.FromSeconds(5))
+      {
+        Thread.Sleep(100);
+      }
+      Assert.True(ExitEvent.IsExited());
+    }
+  }
+}
