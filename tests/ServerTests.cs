@@ -46,8 +46,11 @@ namespace JetBrains.TeamCity.Tfs.Tests
     public void ServerMainCapturesTheOutputAndRestoresTheConsole()
     {
       var console = Console.Out;
+      // No version matches, so the run ends in -1 whatever is installed.
+      Environment.SetEnvironmentVariable(Launcher.FORCE_TFS_KEY, "none");
 
       var result = new TfsNativeServer().Main(new[] { "/CheckApi" });
+      Environment.SetEnvironmentVariable(Launcher.FORCE_TFS_KEY, null);
 
       Assert.Equal(-1, result.ExitCode);
       Assert.Contains("TFS Native Verifier v", result.StdOut);
