@@ -138,7 +138,15 @@ namespace JetBrains.TeamCity.Tfs
               // process.
               if (result.ExitCode != 0)
               {
-                tfs.Exit();
+                try
+                {
+                  tfs.Exit();
+                }
+                catch (Exception e)
+                {
+                  // The server may end before it answers; the command has run all the same.
+                  LOG.Debug("Failed to call exit on running service. " + e.Message, e);
+                }
               }
               
               return result.ExitCode;

@@ -1,7 +1,11 @@
 namespace JetBrains.TeamCity.Tfs.Tests
 {
   using System;
+  using System.Collections;
   using System.Diagnostics;
+  using System.Runtime.Remoting;
+  using System.Runtime.Remoting.Channels;
+  using System.Runtime.Remoting.Channels.Ipc;
   using System.Threading;
 
   using Xunit;
@@ -18,6 +22,26 @@ namespace JetBrains.TeamCity.Tfs.Tests
     }
   }
 
+  /// <summary>
+  /// A server that fails a command and then ends before it answers the exit call.
+  /// </summary>
+  public class EndingServer : MarshalByRefObject, ITfsNativeServer
+  {
+    public RemoteResult Main(string[] args)
+    {
+      return new RemoteResult { ExitCode = 3, StdOut = "remote " + string.Join(" ", args), StdErr = "" };
+    }
+
+    public void Ping()
+    {
+    }
+
+    public void Exit()
+    {
+      throw new RemotingException("The server has ended.");
+    }
+  }
+
   public class ServerTests : IClassFixture<ExitEventFixture>
   {
     [Fact]
@@ -29,6 +53,23 @@ namespace JetBrains.TeamCity.Tfs.Tests
 
       Assert.Contains("Start server: " + launcher.Exe, launcher.Log);
       Assert.Contains("Ping complete", launcher.Log);
+    }
+
+    [Fact]
+    public void ClientKeepsTheFailedResultWhenTheServerEndsOnExit()
+    {
+      var properties = new Hashtable { ["portName"] = "TeamCity-TFS-" + typeof(Program).Assembly.FullName };
+      var channel = new IpcServerChannel(properties, null);
+      ChannelServices.RegisterChannel(channel, false);
+      RemotingServices.Marshal(new EndingServer(), "tfs-native");
+      var launcher = new Launcher();
+
+      var exitCode = launcher.Run("client", "/CheckPing");
+      ChannelServices.UnregisterChannel(channel);
+
+      Assert.Equal(3, exitCode);
+      Assert.Contains("remote /CheckPing", launcher.StdOut);
+      Assert.DoesNotContain("Start server", launcher.Log);
     }
 
     [Fact]
