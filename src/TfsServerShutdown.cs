@@ -10,7 +10,7 @@ namespace JetBrains.TeamCity.Tfs
   public static class TfsServerShutdown
   {
     private readonly static TimeSpan ALIVE = TimeSpan.FromMinutes(5);
-    private static DateTime myTimeToExit = DateTime.Now + TimeSpan.FromMinutes(20);
+    private static long myTimeToExit = (DateTime.Now + TimeSpan.FromMinutes(20)).Ticks;
     private static long myPending;
     private static long myProcessed;
 
@@ -27,13 +27,13 @@ namespace JetBrains.TeamCity.Tfs
     {
       public Disposable()
       {
-        myTimeToExit = DateTime.Now + ALIVE;
+        Interlocked.Exchange(ref myTimeToExit, (DateTime.Now + ALIVE).Ticks);
         Interlocked.Increment(ref myPending);
       }
 
       public void Dispose()
       {
-        myTimeToExit = DateTime.Now + ALIVE;
+        Interlocked.Exchange(ref myTimeToExit, (DateTime.Now + ALIVE).Ticks);
         Interlocked.Decrement(ref myPending);
         Interlocked.Increment(ref myProcessed);
       }
@@ -55,8 +55,8 @@ namespace JetBrains.TeamCity.Tfs
                         // Exits only with no call pending, and then either after the deadline or
                         // after more than 50 calls.
                         if (Interlocked.Read(ref myPending) == 0 &&
-                             (myTimeToExit < DateTime.Now ||
-                              myProcessed > 50))
+                             (Interlocked.Read(ref myTimeToExit) < DateTime.Now.Ticks ||
+                              Interlocked.Read(ref myProcessed) > 50))
                          {
                            ExitEvent.OnExitCommand();
                            return;
