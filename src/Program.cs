@@ -13,7 +13,7 @@ namespace JetBrains.TeamCity.Tfs
     /// Order decides which installed version wins when no hint file is present: 10.0 is tried
     /// before 9.0, 8.0 and 11.0.
     /// </summary>
-    static readonly TfsAccessor[] ACESSORS = new TfsAccessor[] { new Tfs10Accessor(), new Tfs9Accessor(), new Tfs8Accessor(), new Tfs11Accessor() };
+    static readonly TfsAccessor[] ACCESSORS = new TfsAccessor[] { new Tfs10Accessor(), new Tfs9Accessor(), new Tfs8Accessor(), new Tfs11Accessor() };
     /// <summary>
     /// Reads "&lt;assembly path&gt;.hint"; any failure, including a missing file, yields null,
     /// which means no version restriction.
@@ -179,7 +179,7 @@ namespace JetBrains.TeamCity.Tfs
         }
         
 
-        foreach (var accessor in ACESSORS)
+        foreach (var accessor in ACCESSORS)
         {
           // With a hint present, only the accessor whose VersionName matches it is tried.
           if (hintVersion != null && accessor.VersionName != hintVersion)

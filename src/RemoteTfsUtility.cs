@@ -29,7 +29,7 @@ namespace JetBrains.TeamCity.Tfs {
     /// <summary>
     /// Includes the assembly full name so builds with different versions use different IPC ports.
     /// </summary>
-    private string ChanelName
+    private string ChannelName
     {
       get
       {
@@ -48,7 +48,7 @@ namespace JetBrains.TeamCity.Tfs {
       try
       {
         var properties = new Hashtable();
-        properties["portName"] = this.ChanelName;
+        properties["portName"] = this.ChannelName;
         // The DACL grants access only to the current user's account, so other accounts cannot
         // connect to the channel.
         var ipcServerChannel = new IpcServerChannel(properties, null, CreateCurrentUserSecurityDescriptor());
@@ -83,7 +83,7 @@ namespace JetBrains.TeamCity.Tfs {
       var channel = new IpcClientChannel();
       ChannelServices.RegisterChannel(channel, false); // and register it in .NET Remoting
 
-      var remoteObject = (ITfsNativeServer)Activator.GetObject(typeof(ITfsNativeServer), "ipc://" + this.ChanelName + "/" + RemotingHolder.ServiceName); // get proxy object
+      var remoteObject = (ITfsNativeServer)Activator.GetObject(typeof(ITfsNativeServer), "ipc://" + this.ChannelName + "/" + RemotingHolder.ServiceName); // get proxy object
 
       try
       {

@@ -10,6 +10,6 @@ namespace JetBrains.TeamCity.Tfs
     /// <summary>
     /// Strong-name suffix required for the version 8.0 client assemblies.
     /// </summary>
-    protected override string GetRequredAssemblySuffix => ", Version=8.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a";
+    protected override string GetRequiredAssemblySuffix => ", Version=8.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a";
   }
 }

@@ -20,7 +20,7 @@ namespace JetBrains.TeamCity.Tfs
     private const string FORCE_TFS_ENV_KEY = "TeamCity.ForceTFS.d6bf5968-9110-4a94-b162-e45e1a7c6f6c";
     protected static readonly ILog LOG = LogManager.GetLogger(typeof(TfsAccessor));
     protected abstract string GetAssemblyName { get; }
-    protected abstract string GetRequredAssemblySuffix { get; }
+    protected abstract string GetRequiredAssemblySuffix { get; }
     public abstract string VersionName { get; }
     public Assembly LoadTfsNative()
     {
@@ -38,7 +38,7 @@ namespace JetBrains.TeamCity.Tfs
     /// </summary>
     private bool CheckAssembly(string assemblyName)
     {
-      var requiredAssemblyName = assemblyName + this.GetRequredAssemblySuffix;
+      var requiredAssemblyName = assemblyName + this.GetRequiredAssemblySuffix;
       var loaded = Assembly.Load(assemblyName);
       var result = loaded != null && loaded.GetName().FullName.StartsWith(requiredAssemblyName);
       return result;
@@ -49,7 +49,7 @@ namespace JetBrains.TeamCity.Tfs
     /// </summary>
     private bool CheckAssembly2(string assemblyName)
     {
-      var requiredAssemblyName = assemblyName + this.GetRequredAssemblySuffix;
+      var requiredAssemblyName = assemblyName + this.GetRequiredAssemblySuffix;
 
       var loaded = Assembly.Load(requiredAssemblyName);
       return loaded != null;
