@@ -8,5 +8,5 @@ namespace JetBrains.TeamCity.Tfs
   /// <summary>
   /// In this namespace, Func resolves to this type and not the one in System.
   /// </summary>
-  public delegate R Func<T, R>(T r);
+  public delegate R Func<T, R>(T arg);
 }

@@ -47,7 +47,7 @@ namespace JetBrains.TeamCity.Tfs
     /// <summary>
     /// Loads by full strong name, so only the exact required version passes.
     /// </summary>
-    private bool CheckAssembly2(string assemblyName)
+    private bool CheckAssemblyByStrongName(string assemblyName)
     {
       var requiredAssemblyName = assemblyName + this.GetRequiredAssemblySuffix;
 
@@ -63,7 +63,7 @@ namespace JetBrains.TeamCity.Tfs
         {
           // The strong-name check is tried first; an exception from either check counts as not
           // found.
-          if (!this.CheckAssembly2(assemblyName) && !this.CheckAssembly(assemblyName))
+          if (!this.CheckAssemblyByStrongName(assemblyName) && !this.CheckAssembly(assemblyName))
           {
             LOG.DebugFormat("Failed to locate {0} assembly", assemblyName);
             return false;
