@@ -73,7 +73,7 @@ namespace JetBrains.TeamCity.Tfs
       // Colons and dots are not allowed in file names, so the sortable start time becomes e.g.
       // 2012-05-01T10-20-30.
       var date = process.StartTime.ToString("s").Replace(":", "-").Replace(".", "-");
-      var id = (long)(DateTime.Now - new DateTime(2008, 2, 5, 16, 22, 10)).Ticks;
+      var id = (DateTime.Now - new DateTime(2008, 2, 5, 16, 22, 10)).Ticks;
       
       var file = Path.Combine(tempPath, $"teamcity-tfs.{date}#{process.Id}-{id}.log");
       var result = file;

@@ -16,8 +16,7 @@ namespace JetBrains.TeamCity.Tfs {
   [Serializable]
   public class RemoteResult
   {
-    public int ExitCode { get; set
-      ; }
+    public int ExitCode { get; set; }
     public string StdOut { get; set; }
     public string StdErr { get; set; }
   }

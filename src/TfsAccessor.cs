@@ -40,8 +40,7 @@ namespace JetBrains.TeamCity.Tfs
     {
       var requiredAssemblyName = assemblyName + this.GetRequiredAssemblySuffix;
       var loaded = Assembly.Load(assemblyName);
-      var result = loaded != null && loaded.GetName().FullName.StartsWith(requiredAssemblyName);
-      return result;
+      return loaded != null && loaded.GetName().FullName.StartsWith(requiredAssemblyName);
     }
 
     /// <summary>
@@ -108,9 +107,8 @@ namespace JetBrains.TeamCity.Tfs
       {
         return 1;
       }
-      var invokeParams = new object[] { args };
       // The embedded tool's entry point is expected to take string[] and return int.
-      return (int)info.Invoke(null, invokeParams);
+      return (int)info.Invoke(null, new object[] { args });
     }
 
     private static bool CheckEnv(string v)
